@@ -76,7 +76,7 @@ namespace GacRemove
                     return;
                 }
 
-                List<string> dllFullName = new List<string> { 
+                List<string> dllFullNames = new List<string> { 
                                                               "bje.uab,Version=2.0.0.0,Culture=neutral,PublicKeyToken=b13c6f026353e787",
                                                               "bje.uab.ActivationProcessors,Version=2.0.0.0,Culture=neutral,PublicKeyToken=b13c6f026353e787",
                                                               "bje.uab.Downloaders,Version=2.0.0.0,Culture=neutral,PublicKeyToken=b13c6f026353e787",
@@ -88,7 +88,7 @@ namespace GacRemove
                                                               "Microsoft.Practices.ObjectBuilder,Version=2.0.0.1,Culture=neutral,PublicKeyToken=b13c6f026353e787"
                                                             };
 
-                foreach(string dllName in dllFullName)
+                foreach(string dllName in dllFullNames)
                 {
                     // Each assembly gets its own hidden process, and each one is waited on before
                     // the next starts.
