@@ -109,7 +109,7 @@ namespace GacRemove
                         }
                         myProcess.Close();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
 
@@ -123,7 +123,7 @@ namespace GacRemove
                     File.Delete(gacutilExeTempPath);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
             }
 
